@@ -387,6 +387,32 @@ namespace VoidCrewShipCustomizer
             return option.Blessing.Length > 0 ? option.Blessing : null;
         }
 
+        /// <summary>
+        /// A short note that tells apart options shown with the same name and detail: the name of the
+        /// game's own asset behind it. Null when the asset has no name of its own.
+        /// </summary>
+        public static string VariantNote(Option option)
+        {
+            string path;
+            try
+            {
+                switch (option.Kind)
+                {
+                    case OptionKind.Module: path = ModuleContainer.Instance.GetAssetDefById(option.Guid, false)?.Path; break;
+                    case OptionKind.Item: path = CarryableContainer.Instance.GetAssetDefById(option.Guid, false)?.Path; break;
+                    // A weapon and its crate are both named by the weapon's own asset.
+                    default: path = CompositeWeaponDataContainer.Instance.GetAssetDefById(option.Guid, false)?.Path; break;
+                }
+            }
+            catch (Exception ex)
+            {
+                Log.Verbose("Could not read the asset of " + option.Name + ": " + ex.Message);
+                return null;
+            }
+            string name = string.IsNullOrEmpty(path) ? null : System.IO.Path.GetFileNameWithoutExtension(path);
+            return string.IsNullOrEmpty(name) ? null : name;
+        }
+
         public static bool TryGetOption(string code, out Option option)
         {
             option = null;

@@ -134,9 +134,9 @@ namespace VoidCrewShipCustomizer
             switch (option.Rarity)
             {
                 case RarityType.Common: return 1;
-                case RarityType.Rare: return 2;
-                case RarityType.Epic:
-                case RarityType.Legendary: return 3;
+                case RarityType.Blue: return 2;
+                case RarityType.Purple:
+                case RarityType.Orange: return 3;
                 default: return 0;
             }
         }

@@ -884,7 +884,7 @@ namespace VoidCrewShipCustomizer
                 // Any failure reading the saved session counts as no saved CUSTOM run.
                 if (Gameplay.Hub.HubQuestManager.Instance == null ||
                     Gameplay.Hub.HubQuestManager.Instance.QuestStartType !=
-                        Gameplay.Hub.HubQuestManager.SessionStartType.PreserveSession) return false;
+                        Gameplay.Hub.HubQuestManager.SessionStartType.PreservedSession) return false;
                 var preserved = CG.Profile.PlayerProfile.Instance.PreservedSession.PreservedSession;
                 return preserved != null && LoadoutStore.WasCustomRun(preserved.GameSessionID);
             }

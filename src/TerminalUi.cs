@@ -10,7 +10,6 @@ using UnityEngine;
 using UnityEngine.UIElements;
 using VoidCrew.Level.Data.Entities;
 using CG.Ship;
-using Player.Legacy;
 using GW.Settings;
 using GW.Settings.UI;
 using Scene;
@@ -1151,8 +1150,8 @@ namespace VoidCrewShipCustomizer
         {
             switch (size)
             {
-                case CG.Ship.Hull.BuildSize.Small: return "SMALL HARDPOINT (1x1)";
-                case CG.Ship.Hull.BuildSize.Medium: return "MEDIUM HARDPOINT (2x1)";
+                case CG.Ship.Hull.BuildSize.Regular: return "SMALL HARDPOINT (1x1)";
+                case CG.Ship.Hull.BuildSize.Long: return "MEDIUM HARDPOINT (2x1)";
                 default: return "LARGE HARDPOINT (2x2)";
             }
         }

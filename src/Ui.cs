@@ -5,6 +5,7 @@ using CG.Ship.Object;
 using CG.Ship.Upgrades;
 using CG.Client;
 using CG.Client.Player.Interactions;
+using Client.Player.Interactions;
 using UI;
 using UI.Core;
 using UI.Core.Audio;
@@ -142,14 +143,17 @@ namespace VoidCrewShipCustomizer
 			catch { /* Audio is a nicety, not a failure. */ }
 		}
 
-		public static void HoverSound(VisualElement element, string key)
+		// Returns the callback it registers, so a caller can unregister it again.
+		public static EventCallback<PointerEnterEvent> HoverSound(VisualElement element, string key)
 		{
-			element.RegisterCallback<PointerEnterEvent>(_ =>
+			EventCallback<PointerEnterEvent> sound = _ =>
 			{
 				// Disabled elements and elements that ignore picking stay silent on hover.
 				if (element.enabledInHierarchy && element.pickingMode == PickingMode.Position)
 					PlaySound(element, UIAudioEventRef.ESoundType.Activated, key);
-			});
+			};
+			element.RegisterCallback(sound);
+			return sound;
 		}
 
 		// The game's own item tooltip, shown straight as the pointer enters,
@@ -224,7 +228,7 @@ namespace VoidCrewShipCustomizer
 			return GameLabel(text, "ui-text-size__large", "ui-text-color__white", "loadout-panel-header", "ui-text-dropshadow");
 		}
 
-		public static Label GameText(string text, string sizeClass)
+		public static Label GameText(string text, string sizeClass = "ui-text-size__medium")
 		{
 			var label = GameLabel(text, sizeClass, "ui-text-color__white", "ui-text-dropshadow");
 			// Wrapping is set inline so long text breaks across lines.
@@ -272,7 +276,7 @@ namespace VoidCrewShipCustomizer
 		// big white title, a decoration strip, the body, a button row ending
 		// in CLOSE and a wings decoration at the bottom. Without the game's
 		// style sheet, fallback colours are set directly. Returns the body.
-		public static VisualElement GameWindow(VisualElement backdrop, string title, Action close, Color? team, float sideInset, float topInset, params VisualElement[] buttons)
+		public static VisualElement GameWindow(VisualElement backdrop, string title, Action close, Color? team, float sideInset = 17f, float topInset = 6f, params VisualElement[] buttons)
 		{
 			Fill(backdrop);
 			// The backdrop is set far darker than the Backdrop colour so the game behind the
@@ -396,6 +400,14 @@ namespace VoidCrewShipCustomizer
 		// type so it is not filtered out.
 		public static Clickable Click(VisualElement element, Action onClick)
 		{
+			var clickable = ClickOnly(element, onClick);
+			HoverSound(element, "list");
+			return clickable;
+		}
+
+		// Click without the hover sound, for callers that hook the hover themselves.
+		public static Clickable ClickOnly(VisualElement element, Action onClick)
+		{
 			var clickable = new Clickable(() =>
 			{
 				PlaySound(element, UIAudioEventRef.ESoundType.Selected, "list");
@@ -412,7 +424,6 @@ namespace VoidCrewShipCustomizer
 			});
 			// Left mouse button only.
 			element.AddUnfilteredClickable(clickable, MouseButton.LeftMouse);
-			HoverSound(element, "list");
 			return clickable;
 		}
 
@@ -517,7 +528,7 @@ namespace VoidCrewShipCustomizer
 					return new Color(1f, 0.66f, 0.12f, 1f);
 				case RarityType.Crimson:
 					return new Color(1f, 0.33f, 0.33f, 1f);
-				// NA and any other value fall back to grey.
+				// NONE and any other value fall back to grey.
 				default:
 					return new Color(0.4f, 0.4f, 0.42f, 1f);
 			}
@@ -525,8 +536,8 @@ namespace VoidCrewShipCustomizer
 
 		public static string RarityName(RarityType rarity)
 		{
-			// NA becomes an empty string, so no rarity text is shown.
-			return rarity == RarityType.NA ? "" : rarity.ToString().ToUpperInvariant();
+			// NONE becomes an empty string, so no rarity text is shown.
+			return rarity == RarityType.NONE ? "" : rarity.ToString().ToUpperInvariant();
 		}
 	}
 }
