@@ -89,8 +89,8 @@ namespace VoidCrew.Level.Data.Entities
         public bool SingleInstance;
         public int Power;
         public int Makes;
-        /// <summary>Plain, Shield (its slots sit on a battery loader) or Fabricator.</summary>
-        public string Kind = "Plain";
+        /// <summary>The module's class: CellModule, ShieldModule (its slots sit on a battery loader), ThrusterModule or FabricatorModule.</summary>
+        public string Kind = "CellModule";
         public List<SlotEntity> Slots = new List<SlotEntity>();
     }
 
@@ -379,13 +379,14 @@ namespace VoidCrew.Level.Data.Entities
         private static GameObject BuildModule(ModuleEntity entity)
         {
             var go = new GameObject(entity.Name);
-            CellModule module = entity.Kind == "Fabricator" ? go.AddComponent<FabricatorModule>() : go.AddComponent<CellModule>();
+            var type = typeof(CellModule).Assembly.GetTypes().FirstOrDefault(t => typeof(CellModule).IsAssignableFrom(t) && t.Name == entity.Kind) ?? typeof(CellModule);
+            var module = (CellModule)go.AddComponent(type);
             module.assetGuid = Guid(entity.Guid);
             Constrain(module, entity.Size, entity.SingleInstance);
             if (entity.Power > 0) go.AddComponent<PowerDrain>().PowerWanted.BaseValue = entity.Power;
             if (entity.Makes > 0) go.AddComponent<PowerProvider>().PowerProvided.BaseValue = entity.Makes;
             var provider = go.AddComponent<CarryablesSocketProvider>();
-            if (entity.Kind == "Shield")
+            if (module is ShieldModule)
             {
                 var loader = Child(go, "Battery Loader");
                 loader.AddComponent<ShieldBatteryLoader>();

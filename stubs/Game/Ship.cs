@@ -217,6 +217,8 @@ namespace CG.Ship.Modules
         public IEnumerable<CarryablesSocket> CarryablesSockets => GetComponentsInChildren<CarryablesSocket>(true);
     }
 
+    public sealed class ThrusterModule : CellModule { }
+
     public sealed class FabricatorModule : CellModule
     {
         /// <summary>The tiers this mission's fabricator can reach, resolved when the ship spawns.</summary>
@@ -236,6 +238,8 @@ namespace CG.Ship.Modules
 
 namespace CG.Ship.Modules.Shield
 {
+    public sealed class ShieldModule : CellModule { }
+
     /// <summary>A shield's battery loader, with item slots of its own.</summary>
     public sealed class ShieldBatteryLoader : MonoBehaviour { }
 }
