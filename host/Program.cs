@@ -199,7 +199,7 @@ namespace VoidCrewHost
             target.SendEvent(new ClickEvent { pointerId = 0, button = 0 });
         }
 
-        /// <summary>"FROM -> TO": drags the tile with the text FROM onto the one with the text TO, by their geometry.</summary>
+        /// <summary>"FROM -> TO": drags the element with the text FROM onto the one with the text TO ("TEXT #N" the Nth).</summary>
         private static void Drag(string what)
         {
             var parts = what.Split(new[] { "->" }, StringSplitOptions.None).Select(p => p.Trim()).ToArray();
@@ -208,7 +208,8 @@ namespace VoidCrewHost
                 var numbered = Regex.Match(text, @"^(.*?)\s+#(\d+)$");
                 int nth = numbered.Success ? int.Parse(numbered.Groups[2].Value) : 1;
                 string label = numbered.Success ? numbered.Groups[1].Value : text;
-                return All(Scene.SceneLoader.Screen.visualTree).Where(e => Visible(e) && TextOf(e) == label).Skip(nth - 1).FirstOrDefault();
+                var found = All(Scene.SceneLoader.Screen.visualTree).Where(e => Visible(e) && TextOf(e) == label).Skip(nth - 1).FirstOrDefault();
+                return found != null ? ClickTarget(found) : null;
             }
             var from = parts.Length == 2 ? Find(parts[0]) : null;
             var to = parts.Length == 2 ? Find(parts[1]) : null;
@@ -217,18 +218,20 @@ namespace VoidCrewHost
                 Console.WriteLine("nothing to drag: " + what);
                 return;
             }
-            // The renderer's part: every element gets a box, the tiles in a row by screen order.
-            int n = 0;
+            // The renderer's part: the two elements get boxes side by side, their contents inside
+            // them, the scrolling areas the whole screen; everything else no room at all.
             foreach (var e in All(Scene.SceneLoader.Screen.visualTree))
-                e.worldBound = e.parent == null ? new Rect(0, 0, 4000, 4000) : new Rect(10 + 140 * (n++ % 25), 10 + 140 * (n / 25), 132, 132);
-            foreach (var e in All(Scene.SceneLoader.Screen.visualTree).Where(e => e.name == "unity-content-viewport"))
-                e.worldBound = new Rect(0, 0, 4000, 4000);
+                e.worldBound = e.parent == null ? new Rect(0, 0, 2000, 2000) : new Rect(0, 0, 0, 0);
+            foreach (var scroll in All(Scene.SceneLoader.Screen.visualTree).OfType<ScrollView>())
+                scroll.contentViewport.worldBound = new Rect(0, 0, 2000, 2000);
+            foreach (var e in All(from)) e.worldBound = new Rect(100, 100, 132, 132);
+            foreach (var e in All(to)) e.worldBound = new Rect(400, 100, 132, 132);
             var start = Center(from.worldBound);
             var end = Center(to.worldBound);
-            var tile = Scene.SceneLoader.Screen.Pick(start);
-            tile.SendEvent(new PointerDownEvent { position = start, pointerId = 0, button = 0 });
-            tile.SendEvent(new PointerMoveEvent { position = end, pointerId = 0, button = 0 });
-            tile.SendEvent(new PointerUpEvent { position = end, pointerId = 0, button = 0 });
+            var pressed = Scene.SceneLoader.Screen.Pick(start);
+            pressed.SendEvent(new PointerDownEvent { position = start, pointerId = 0, button = 0 });
+            pressed.SendEvent(new PointerMoveEvent { position = end, pointerId = 0, button = 0 });
+            pressed.SendEvent(new PointerUpEvent { position = end, pointerId = 0, button = 0 });
         }
 
         private static Vector2 Center(Rect r) => new Vector2(r.x + r.width / 2, r.y + r.height / 2);

@@ -43,6 +43,9 @@ namespace VoidCrewShipCustomizer
 
         private void Update()
         {
+            // Writes the CUSTOM loadouts once edits have settled; cheap while there are none.
+            LoadoutStore.Flush(false);
+
             // Nothing polls until GameReady is set, because the room and loadout state the polls
             // read may not exist before then.
             if (!GameReady || Time.unscaledTime < _nextPoll) return;
@@ -60,6 +63,12 @@ namespace VoidCrewShipCustomizer
 
             try { CustomLoadouts.ApplyFabricatorLevels(); }
             catch (Exception ex) { Log.Failure("Setting the fabricator's CUSTOM level", ex); }
+        }
+
+        // Edits not yet written are written before the game closes.
+        private void OnApplicationQuit()
+        {
+            LoadoutStore.Flush(true);
         }
     }
 

@@ -151,6 +151,32 @@ namespace VoidCrewShipCustomizer.Tests
             _process.Dispose();
         }
 
+        /// <summary>Starts with these lines in the plug-in's config file (e.g. "[Rules]", "AllowAnySize = true").</summary>
+        public static Host WithConfig(params string[] lines)
+        {
+            string game = NewGameFolder();
+            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
+            File.WriteAllLines(Path.Combine(game, "BepInEx", "config", Plugin.Guid + ".cfg"), lines);
+            return new Host(game);
+        }
+
+        /// <summary>The printed lines, trimmed, without the log's.</summary>
+        public static List<string> Lines(string text) =>
+            text.Replace("\r", "").Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("[")).ToList();
+
+        /// <summary>Asserts that these lines appear in this order (other lines may come between).</summary>
+        public static void InOrder(string text, params string[] expected)
+        {
+            var lines = Lines(text);
+            int at = -1;
+            foreach (var line in expected)
+            {
+                int found = lines.FindIndex(at + 1, l => l == line);
+                Assert.True(found > at, "'" + line + "' not found in order in:\n" + string.Join("\n", lines));
+                at = found;
+            }
+        }
+
         public string Config => Path.Combine(Game, "BepInEx", "config", Plugin.Guid + ".cfg");
         public string SaveFolder => Path.Combine(Game, "save", "ShipCustomizer");
     }
