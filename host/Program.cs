@@ -118,7 +118,7 @@ namespace VoidCrewHost
                 case "mission": Mission(rest == "saved"); return;
                 case "reward": Reward(); return;
                 case "hub":
-                    if (PhotonNetwork.IsMasterClient) Scene.SceneLoader.LoadHub();
+                    if (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient) Scene.SceneLoader.LoadHub();
                     Frames(SettleFrames);
                     EnterTerminal();
                     break;
