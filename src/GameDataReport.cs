@@ -252,12 +252,12 @@ namespace VoidCrewShipCustomizer
                 Traverse traverse = Traverse.Create(reference);
                 object method = traverse.Field("compareMethod").GetValue();
                 string detail = "";
-                if (method != null && method.ToString() == "Type")
+                if (method != null && method.ToString() == "BY_TYPE")
                 {
                     object t = traverse.Field("type").Property("Type").GetValue();
                     detail = " " + (t != null ? t.ToString() : "?");
                 }
-                else if (method != null && method.ToString() == "Prefab")
+                else if (method != null && method.ToString() == "BY_PREFAB")
                 {
                     ResourceAssetRef prefab = traverse.Field("orbitObjectRef").GetValue() as ResourceAssetRef;
                     detail = " " + (prefab != null ? NameOfItem("i:" + prefab.AssetGuid.AsHex()) : "?");

@@ -44,9 +44,9 @@ namespace VoidCrewShipCustomizer.Tests
         public static string Code(string prefix, string name)
         {
             Ready();
-            var entity = (Entity)GameContent.File.Items.FirstOrDefault(i => (i.Path ?? i.Name) == name)
-                ?? (Entity)GameContent.File.Modules.FirstOrDefault(m => m.Name == name)
-                ?? GameContent.File.Weapons.First(w => w.Name == name);
+            var entities = GameContent.File.Items.Cast<Entity>().Concat(GameContent.File.Modules).Concat(GameContent.File.Weapons)
+                .Concat(GameContent.File.Ships).Concat(GameContent.File.Loadouts);
+            var entity = entities.First(e => (e.Path ?? e.Name) == name || e.Name == name);
             return prefix + entity.Guid;
         }
     }
