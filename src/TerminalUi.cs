@@ -2043,7 +2043,7 @@ namespace VoidCrewShipCustomizer
                     {
                         OpenLoadPicker(hull, true);
                     }
-                });
+                }) { Closed = CatchUp };
             // The panel goes on top of the host, so an open message is brought back above it.
             KeepToastOnTop();
         }
@@ -2465,7 +2465,7 @@ namespace VoidCrewShipCustomizer
             _pickerSeenShip = CustomLoadouts.TerminalShip;
             _pickerReopen = reopen;
             _pickerTitle = title;
-            _picker = new PickerPanel(host, title, subtitle, entries, tab, TeamColor());
+            _picker = new PickerPanel(host, title, subtitle, entries, tab, TeamColor()) { Closed = CatchUp };
             KeepToastOnTop();
         }
 
