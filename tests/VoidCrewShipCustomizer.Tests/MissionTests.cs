@@ -1,20 +1,9 @@
-using System.Net;
-using System.Net.Sockets;
 using Xunit;
 
 namespace VoidCrewShipCustomizer.Tests
 {
     public class MissionTests
     {
-        internal static string FreeRelay()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return "127.0.0.1:" + port;
-        }
-
         [Fact]
         public void The_ship_starts_as_its_custom_loadout_and_custom_is_chosen_again_in_the_hub()
         {
@@ -81,7 +70,7 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void A_guest_in_the_hosts_custom_run_is_held_back_until_its_hub_even_when_the_room_goes()
         {
-            string relay = FreeRelay();
+            string relay = Host.Relay();
             var host = new Host(null, "--relay", relay, "--room", "guard", "--nick", "Host");
             using var guest = new Host(null, "--relay", relay, "--room", "guard", "--nick", "Guest");
             host.Send("click CUSTOM #1");

@@ -11,16 +11,6 @@ namespace VoidCrewShipCustomizer.Tests
     /// <summary>CUSTOM in a room: start processes joined through the stand-in relay, the first one hosting.</summary>
     public class MultiplayerTests
     {
-        /// <summary>A relay address on a free loopback port.</summary>
-        private static string Relay()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return "127.0.0.1:" + port;
-        }
-
         private static Host Join(string relay, string nick, string game = null, string room = "room") =>
             new Host(game, "--relay", relay, "--room", room, "--nick", nick);
 
@@ -37,15 +27,6 @@ namespace VoidCrewShipCustomizer.Tests
             return check();
         }
 
-        /// <summary>A game folder with these lines in a plug-in's config file.</summary>
-        private static string GameWith(string plugin, string text)
-        {
-            string game = Host.NewGameFolder();
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(game, "BepInEx", "config", plugin + ".cfg"), text);
-            return game;
-        }
-
         /// <summary>The host picks the Destroyer's CUSTOM for the room.</summary>
         private static void HostPicksCustom(Host host, Host guest)
         {
@@ -57,7 +38,7 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void The_guest_follows_the_hosts_custom_and_its_change_goes_through_the_host()
         {
-            string relay = Relay();
+            string relay = Host.Relay();
             using var host = Join(relay, "Alice");
             using var guest = Join(relay, "Bob");
             HostPicksCustom(host, guest);
@@ -82,7 +63,7 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void The_host_merges_a_guests_change_and_keeps_the_parts_it_changed_first()
         {
-            string relay = Relay();
+            string relay = Host.Relay();
             using var host = Join(relay, "Alice");
             using var guest = Join(relay, "Bob");
             HostPicksCustom(host, guest);
@@ -110,11 +91,11 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void In_a_team_match_the_other_teams_ship_is_view_only_and_a_change_of_it_is_refused()
         {
-            string relay = Relay();
+            string relay = Host.Relay();
             const string fleet = "com.dalvevel.voidcrew.fleet";
-            using var host = new Host(GameWith(fleet, "[Match]\nTeamMatch = true\n[Teams]\nRedPlayers = 1\n"),
+            using var host = new Host(Host.WriteConfig(Host.NewGameFolder(), fleet, "[Match]", "TeamMatch = true", "[Teams]", "RedPlayers = 1"),
                 "--relay", relay, "--room", "room", "--nick", "Alice", "--fleet");
-            string guestGame = GameWith(fleet, "[Match]\nTeamMatch = true\n[Teams]\nRedPlayers = 1\n");
+            string guestGame = Host.WriteConfig(Host.NewGameFolder(), fleet, "[Match]", "TeamMatch = true", "[Teams]", "RedPlayers = 1");
             using var guest = new Host(guestGame, "--relay", relay, "--room", "room", "--nick", "Bob", "--fleet");
             HostPicksCustom(host, guest);
             Assert.Contains("RED 1 · VIEW ONLY", guest.Send("show"));
@@ -133,7 +114,7 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void When_the_host_leaves_the_next_host_shares_its_own_custom_and_takes_the_changes()
         {
-            string relay = Relay();
+            string relay = Host.Relay();
             // The relay runs in the first process: this one stays, in another room.
             using var relayKeeper = Join(relay, "Relay", room: "lobby");
             using var first = Join(relay, "Alice");
@@ -158,11 +139,11 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void A_player_without_the_mod_turns_custom_off_and_keeps_the_saved_custom_run_from_resuming()
         {
-            string relay = Relay();
+            string relay = Host.Relay();
             using var host = Join(relay, "Alice");
             host.Script("click CUSTOM", "click SELECT");
             Assert.Contains("The room is closed to new players until the CUSTOM mission is over.", host.Send("mission"));
-            string without = GameWith(Plugin.Guid, "[General]\nEnabled = false\n");
+            string without = Host.WriteConfig(Host.NewGameFolder(), Plugin.Guid, "[General]", "Enabled = false");
             using (var refused = Join(relay, "Dan", without))
                 Assert.True(Eventually(() => refused.All.Contains("Could not join the room 'room': the room is closed")), refused.All);
             Assert.Contains("the room is open to new players again", host.Send("hub"));

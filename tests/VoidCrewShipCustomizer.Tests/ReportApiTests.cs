@@ -41,12 +41,11 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void Other_mods_read_and_set_ships_through_the_api_and_hear_when_custom_is_cancelled()
         {
-            string relay = MissionTests.FreeRelay();
+            string relay = Host.Relay();
             using var host = new Host(null, "--fleet", "--relay", relay, "--room", "api", "--nick", "Host");
-            string off = Host.NewGameFolder();
-            Directory.CreateDirectory(Path.Combine(off, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(off, "BepInEx", "config", Plugin.Guid + ".cfg"), "[General]\nEnabled = false\n");
+            string off = Host.WriteConfig(Host.NewGameFolder(), Plugin.Guid, "[General]", "Enabled = false");
             var guest = new Host(off, "--relay", relay, "--room", "api", "--nick", "Guest");
+            host.Send("wait 1");
 
             Assert.Matches(@"^Frigate Standard \[[0-9a-f]{32}\]", Result(host.Send("api GetDefaultLoadout Frigate")));
             Assert.Matches(@"^CUSTOM \[[0-9a-f]{32}\]", Result(host.Send("api GetDef CUSTOM:Frigate")));

@@ -24,20 +24,14 @@ namespace VoidCrewShipCustomizer.Tests
         [Fact]
         public void Turned_off_or_with_an_unreadable_config_the_game_is_left_alone()
         {
-            string off = Host.NewGameFolder();
-            Directory.CreateDirectory(Path.Combine(off, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(off, "BepInEx", "config", Plugin.Guid + ".cfg"), "[General]\nEnabled = false\n");
-            using (var host = new Host(off))
+            using (var host = Host.WithConfig("[General]", "Enabled = false"))
             {
                 Assert.Contains("is turned off in its config (General > Enabled)", host.Startup);
                 Assert.DoesNotContain("patches", host.Startup);
                 Assert.DoesNotContain("CUSTOM", host.Send("show"));
             }
 
-            string broken = Host.NewGameFolder();
-            Directory.CreateDirectory(Path.Combine(broken, "BepInEx", "config"));
-            File.WriteAllText(Path.Combine(broken, "BepInEx", "config", Plugin.Guid + ".cfg"), "this is not a setting\n");
-            using (var host = new Host(broken))
+            using (var host = Host.WithConfig("this is not a setting"))
             {
                 Assert.Contains("could not read its settings file (" + host.Config + "), so it is not running", host.Startup);
                 Assert.DoesNotContain("CUSTOM", host.Send("show"));

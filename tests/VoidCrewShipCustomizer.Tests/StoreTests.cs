@@ -7,25 +7,34 @@ namespace VoidCrewShipCustomizer.Tests
     {
         private static string StoreFile(Host host) => Path.Combine(host.SaveFolder, "custom-loadouts.json");
 
+        /// <summary>Fits a turret, lets the edit settle, then takes the autocannon off (not written before the save delay).</summary>
+        private static void Edit(Host host)
+        {
+            host.Send("click CUSTOM #1");
+            host.Send("click + #1");
+            host.Send("click Point Defense Turret");
+            host.Send("wait 2");
+            host.Send("click Autocannon Mk I");
+            host.Send("click EMPTY THIS HARDPOINT");
+        }
+
         [Fact]
         public void Custom_loadouts_are_written_once_edits_settle_and_at_quit_and_read_at_the_next_start()
         {
             string game = Host.NewGameFolder();
             using (var host = new Host(game))
             {
-                host.Send("click CUSTOM #1");
-                host.Send("click + #1");
-                host.Send("click Point Defense Turret");
-                host.Send("wait 2");
-                Assert.Contains(InProcess.Code("m:", "Point Defense Turret"), File.ReadAllText(StoreFile(host)));
-                host.Send("click Autocannon Mk I");
-                host.Send("click EMPTY THIS HARDPOINT");           // written only when the game quits
+                Edit(host);
+                string written = File.ReadAllText(StoreFile(host));
+                Assert.Contains(InProcess.Code("m:", "Point Defense Turret"), written);
+                Assert.Contains(InProcess.Code("w:", "Autocannon Mk I"), written);
             }
             using (var again = new Host(game))
             {
                 Assert.Contains("Loaded your Custom loadouts from " + StoreFile(again), again.Send("click CUSTOM #1"));
-                Host.InOrder(again.Send("show"), "Power Generator", "Point Defense Turret", "Shield Generator", "SELECT");
-                Assert.DoesNotContain("Autocannon Mk I", again.Send("show"));
+                var shown = again.Send("show");
+                Host.InOrder(shown, "Power Generator", "Point Defense Turret", "Shield Generator", "SELECT");
+                Assert.DoesNotContain("Autocannon Mk I", shown);
             }
         }
 
@@ -33,15 +42,7 @@ namespace VoidCrewShipCustomizer.Tests
         public void A_damaged_file_is_kept_aside_and_its_backup_brought_back()
         {
             string game = Host.NewGameFolder();
-            using (var host = new Host(game))
-            {
-                host.Send("click CUSTOM #1");
-                host.Send("click + #1");
-                host.Send("click Point Defense Turret");
-                host.Send("wait 2");
-                host.Send("click Autocannon Mk I");
-                host.Send("click EMPTY THIS HARDPOINT");
-            }
+            using (var host = new Host(game)) Edit(host);
             string file = Path.Combine(game, "save", "ShipCustomizer", "custom-loadouts.json");
             string good = File.ReadAllText(file + ".bak");
             File.WriteAllText(file, "{ not json");

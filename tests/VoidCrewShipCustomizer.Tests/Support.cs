@@ -151,14 +151,27 @@ namespace VoidCrewShipCustomizer.Tests
             _process.Dispose();
         }
 
-        /// <summary>Starts with these lines in the plug-in's config file (e.g. "[Rules]", "AllowAnySize = true").</summary>
-        public static Host WithConfig(params string[] lines)
+        /// <summary>A relay address on a free loopback port, for processes sharing a room.</summary>
+        public static string Relay()
         {
-            string game = NewGameFolder();
-            Directory.CreateDirectory(Path.Combine(game, "BepInEx", "config"));
-            File.WriteAllLines(Path.Combine(game, "BepInEx", "config", Plugin.Guid + ".cfg"), lines);
-            return new Host(game);
+            var listener = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((System.Net.IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return "127.0.0.1:" + port;
         }
+
+        /// <summary>Writes a plug-in's config file in a game folder (read at the start; Fleet reads it again when it changes).</summary>
+        public static string WriteConfig(string game, string plugin, params string[] lines)
+        {
+            string path = Path.Combine(game, "BepInEx", "config", plugin + ".cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllLines(path, lines);
+            return game;
+        }
+
+        /// <summary>Starts with these lines in the customizer's config file (e.g. "[Rules]", "AllowAnySize = true").</summary>
+        public static Host WithConfig(params string[] lines) => new Host(WriteConfig(NewGameFolder(), Plugin.Guid, lines));
 
         /// <summary>The printed lines, trimmed, without the log's.</summary>
         public static List<string> Lines(string text) =>
