@@ -54,8 +54,6 @@ namespace Photon.Realtime
 
         public Hashtable CustomProperties { get; } = new Hashtable();
 
-        public int PlayerCount => Players.Count;
-
         /// <summary>Sets (or with null removes) the room's properties for everyone in it.</summary>
         public bool SetCustomProperties(Hashtable propertiesToSet) => PhotonNetwork.SetRoomProperties(this, propertiesToSet);
 

@@ -77,8 +77,6 @@ namespace UnityEngine
 
     public class Sprite : Object { }
 
-    public class Texture2D : Object { }
-
     public static class Resources
     {
         /// <summary>Every loaded object of the type; the stand-in engine loads none of its own.</summary>
@@ -168,8 +166,6 @@ namespace UnityEngine
         }
 
         internal IEnumerable<Transform> Children => _children;
-        public int childCount => _children.Count;
-        public Transform GetChild(int index) => _children[index];
 
         public void SetParent(Transform parent)
         {
@@ -188,7 +184,6 @@ namespace UnityEngine
 
         public Vector3 right => rotation * Vector3.right;
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 up => rotation * Vector3.up;
     }
 
     public class Behaviour : Component
@@ -204,13 +199,8 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
-        public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
-        public static float realtimeSinceStartup => unscaledTime;
         public static int frameCount { get; internal set; }
-        public static float timeScale { get; set; } = 1f;
     }
 
     public static class Application
@@ -219,7 +209,6 @@ namespace UnityEngine
         public static string persistentDataPath { get; set; } = System.IO.Path.Combine(Environment.CurrentDirectory, "save");
         public static string version { get; set; } = "1.0.0";
         public static string unityVersion => "2021.3.0f1 (stand-in)";
-        public static bool isPlaying { get; internal set; }
     }
 
     public static class GUIUtility
@@ -248,7 +237,6 @@ namespace UnityEngine
         {
             Objects.Add(behaviour);
             Behaviours.Add(behaviour);
-            Application.isPlaying = true;
             if (behaviour.gameObject.activeInHierarchy) Awake(behaviour);
         }
 
@@ -262,10 +250,7 @@ namespace UnityEngine
         public static void Step(float deltaTime)
         {
             Time.frameCount++;
-            Time.deltaTime = deltaTime;
-            Time.unscaledDeltaTime = deltaTime;
             Time.unscaledTime += deltaTime;
-            Time.time += deltaTime * Time.timeScale;
             foreach (var behaviour in Behaviours.ToList())
             {
                 if (behaviour == null || !behaviour.enabled || !behaviour.gameObject.activeInHierarchy) continue;

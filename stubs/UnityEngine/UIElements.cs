@@ -208,8 +208,6 @@ namespace UnityEngine.UIElements
 
         // ---- enabled state ----
 
-        public bool enabledSelf => _enabledSelf;
-
         public bool enabledInHierarchy => _enabledSelf && (_parent == null || _parent.enabledInHierarchy);
 
         public void SetEnabled(bool value) => _enabledSelf = value;
