@@ -46,6 +46,8 @@ public sealed class GameSessionManager : MonoBehaviour
     internal const string MissionKey = "CG_Mission";
 
     public static GameSessionManager Instance { get; private set; }
+    /// <summary>The host's mission this guest last followed.</summary>
+    private string _followed;
     public static bool InHub { get; internal set; } = true;
     public static GameSession ActiveSession { get; internal set; }
 
@@ -66,6 +68,8 @@ public sealed class GameSessionManager : MonoBehaviour
             if (!InHub) Scene.SceneLoader.LoadHub();
             return;
         }
+        if (json == _followed && !InHub) return;
+        _followed = json;
         var mission = JObject.Parse(json);
         if (ActiveSession != null && ActiveSession.GameSessionID == (string)mission["Id"]) return;
         Scene.SceneLoader.LoadMission(new GameSession
