@@ -46,6 +46,19 @@ namespace VoidCrewShipCustomizer.Tests
         }
 
         [Fact]
+        public void A_match_limits_the_alloys_and_fabricator_levels_offered()
+        {
+            string game = FleetConfig.Game("[Match]", "TeamMatch = true", "[Teams]", "RedPlayers = 1",
+                "[Rules]", "RulesActive = true", "FabricatorMaxLevel = 1", "MaxStartAlloys = 250");
+            using var host = new Host(game, "--fleet");
+            host.Send("click CUSTOM #1");
+            Host.InOrder(host.Send("click FABRICATOR") + host.Send("show"),
+                "What the ship's fabricator starts with: alloys to print and upgrade with, and its level. Saved runs keep what they had. This match allows up to 250 alloys and a fabricator up to MK II.",
+                "250 ALLOYS", "300 ALLOYS  (disabled)", "NOT ALLOWED IN THIS MATCH  (disabled)",
+                "FABRICATOR MK II", "FABRICATOR MK III  (disabled)", "NOT ALLOWED IN THIS MATCH  (disabled)");
+        }
+
+        [Fact]
         public void Progression_waits_while_a_custom_run_is_on_and_comes_back_in_the_hub()
         {
             using var host = new Host();
