@@ -275,10 +275,7 @@ namespace VoidCrewHost
             {
                 var module = sockets[i].InstalledModule;
                 if (module == null) continue;
-                var name = module is Gameplay.CompositeWeapons.CompositeWeaponModule && GameContent.File != null
-                    ? GameContent.File.Weapons.First(w => new GUIDUnion(w.Core) == module.assetGuid).Name
-                    : GameContent.NameOf(module.assetGuid);
-                Console.WriteLine("  hardpoint " + i + ": " + name + Contents(module));
+                Console.WriteLine("  hardpoint " + i + ": " + GameContent.NameOf(module.assetGuid) + Contents(module));
             }
             foreach (var core in ship.CoreSystems)
             {

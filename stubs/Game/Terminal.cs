@@ -319,8 +319,8 @@ namespace UI.ShipLoadoutTerminal
                 var fit = loadout.Sockets.FirstOrDefault(s => s != null && s.SocketId == i && s.Module != null && !s.Module.IsNull);
                 if (fit != null)
                 {
-                    var weapon = fit.ExtraData != null && fit.ExtraData["AssetGuid"] != null ? new GUIDUnion((string)fit.ExtraData["AssetGuid"]) : GUIDUnion.Empty();
-                    slot.Add(new Label(GameContent.NameOf(weapon.IsNull ? fit.Module.AssetGuid : weapon)));
+                    // A weapon's core carries the weapon's name.
+                    slot.Add(new Label(GameContent.NameOf(fit.Module.AssetGuid)));
                     box.AddToClassList("slot-color__green");
                 }
                 box.Add(slot);
