@@ -60,7 +60,13 @@ namespace VoidCrewHost
             Paths.SetGamePath(game);
             Application.persistentDataPath = Path.Combine(game, "save");
             Directory.CreateDirectory(Application.persistentDataPath);
-            PhotonNetwork.JoinRoom(relay != null ? room ?? "room" : "local", relay, nick);
+            try { PhotonNetwork.JoinRoom(relay != null ? room ?? "room" : "local", relay, nick); }
+            catch (InvalidOperationException e)
+            {
+                // The relay refused the join (a room closed for a CUSTOM mission).
+                Console.Error.WriteLine(e.Message);
+                return 1;
+            }
             var loader = new GameObject("BepInEx_Manager");
             foreach (var plugin in plugins) Chainloader.Load(Path.Combine(AppContext.BaseDirectory, plugin), loader);
             WatchApiEvents();
@@ -118,13 +124,28 @@ namespace VoidCrewHost
                 case "mission": Mission(rest == "saved"); return;
                 case "reward": Reward(); return;
                 case "hub":
+                    if (GameSessionManager.InHub)
+                    {
+                        Console.WriteLine("already in the hub");
+                        return;
+                    }
                     if (!PhotonNetwork.InRoom || PhotonNetwork.IsMasterClient) Scene.SceneLoader.LoadHub();
                     Frames(SettleFrames);
                     EnterTerminal();
                     break;
+                case "leave":
+                case "enter":
+                    if (Scene.SceneLoader.Terminal == null)
+                    {
+                        Console.WriteLine("no terminal here");
+                        return;
+                    }
+                    if (command == "leave") Scene.SceneLoader.Terminal.OnLeaveUI();
+                    else EnterTerminal();
+                    break;
                 case "api": Api(rest); return;
                 case "drag": Drag(rest); break;
-                default: Console.WriteLine("unknown command " + command + "; commands: show, click TEXT [#N], clipboard [TEXT], wait SECONDS, mission [saved], reward, hub, api METHOD ARGS, quit"); return;
+                default: Console.WriteLine("unknown command " + command + "; commands: show, click TEXT [#N], clipboard [TEXT], wait SECONDS, mission [saved], reward, hub, leave, enter, drag FROM -> TO, api METHOD ARGS, quit"); return;
             }
             Frames(SettleFrames);
         }

@@ -21,5 +21,18 @@ namespace VoidCrewShipCustomizer.Tests
             Assert.Contains("SELECTED: CUSTOM", host.Send("show"));
             Assert.Contains("The room's loadout is now your CUSTOM Frigate", host.All);
         }
+
+        [Fact]
+        public void Leaving_the_terminal_closes_the_list_left_open()
+        {
+            using var host = new Host();
+            host.Script("click CUSTOM #1", "click SELECT", "click HARDPOINTS", "leave");
+            Assert.DoesNotContain("SHIP LOADOUT TERMINAL", host.Send("show"));
+
+            host.Send("enter");
+            string screen = host.Send("show");
+            Host.InOrder(screen, "SHIP LOADOUT TERMINAL", "SELECTED: CUSTOM", "HARDPOINTS", "LOAD LOADOUT");
+            Assert.DoesNotContain("HARDPOINTS · FRIGATE", screen);
+        }
     }
 }
