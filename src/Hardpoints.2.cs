@@ -85,7 +85,7 @@ namespace VoidCrewShipCustomizer
         {
             foreach (var x in a.Cells)
                 foreach (var y in b.Cells)
-                    if ((x - y).sqrMagnitude < CellSize) return true;
+                    if ((x - y).sqrMagnitude < CellSize * CellSize) return true;
             return false;
         }
 

@@ -94,9 +94,10 @@ namespace VoidCrewShipCustomizer
             {
                 foreach (Vector3 cellB in b.Cells)
                 {
-                    // A squared distance under 4 means the centers are less than 2 units apart.
-                    // Cells that are 4 apart give 16 and do not count.
-                    if ((cellA - cellB).sqrMagnitude < 4f)
+                    // Cells whose centers are less than a cell apart share ground: half a cell
+                    // apart (an even and an odd sized hardpoint on one center) counts, while
+                    // neighbouring cells, a whole cell apart, do not.
+                    if ((cellA - cellB).sqrMagnitude < CellSize * CellSize)
                         return true;
                 }
             }

@@ -1,4 +1,6 @@
 using System.Collections.Generic;
+using CG.Ship.Hull;
+using UnityEngine;
 using Xunit;
 
 namespace VoidCrewShipCustomizer.Tests
@@ -72,6 +74,18 @@ namespace VoidCrewShipCustomizer.Tests
 
             Assert.Equal(new[] { 0, 2, 5 }, clean.Slots.Keys);
             Assert.Equal(new[] { "" }, clean.Contents[5]);
+        }
+
+        [Fact]
+        public void Hardpoints_on_one_centre_overlap_whatever_their_sizes()
+        {
+            // A 2x2 hardpoint's cells lie half a cell from the centre of a 1x1 hardpoint's cell.
+            SocketInfo At(int index, BuildSize size, float x) => new SocketInfo
+                { Index = index, Size = size, Cells = Hardpoints.CellsFor(size, new Vector3(x, 0, 0), Vector3.right, Vector3.forward) };
+            var sockets = new List<SocketInfo> { At(0, BuildSize.Large, 0), At(1, BuildSize.Regular, 0), At(2, BuildSize.Regular, 6) };
+
+            Assert.Equal(2, Hardpoints.LinkOverlaps(sockets));
+            Assert.Equal(new[] { 1 }, sockets[0].Overlaps);
         }
     }
 }
