@@ -58,26 +58,12 @@ namespace VoidCrewShipCustomizer
                 if (_file != null)
                     return _file;
                 // When the file is unreadable, an empty store is used for the session but never
-                // saved. No text, without an unreadable result, starts an empty store that does
-                // save.
-                if (SafeFile.Read(FilePath, out var text) == SafeFile.ReadResult.Unreadable)
+                // saved. A file that does not parse, is empty or holds null is kept as .broken and
+                // its .bak or .tmp brought back; the next Write leaves that .bak as it is.
+                if (SafeFile.Load(FilePath, "your Custom loadouts", out _file) == SafeFile.ReadResult.Unreadable)
                     _readOnly = true;
-                else if (text != null)
-                {
-                    try
-                    {
-                        // JSON "null" yields null, which is covered by the fallback below. A parse
-                        // failure moves the file aside and starts fresh with saving allowed.
-                        _file = Newtonsoft.Json.JsonConvert.DeserializeObject<StoreFile>(text);
-                        Log.Info("Loaded your Custom loadouts from " + FilePath + ".");
-                    }
-                    catch (Exception e)
-                    {
-                        Log.Error("Could not understand " + FilePath + ", so the Custom loadouts start fresh. "
-                            + "The old file is kept as " + FilePath + ".broken. Details: " + e.Message);
-                        SafeFile.KeepBroken(FilePath);
-                    }
-                }
+                else if (_file != null)
+                    Log.Info("Loaded your Custom loadouts from " + FilePath + ".");
                 // Fills in collections the file left null or lacked, so no caller needs a null
                 // check.
                 _file ??= new StoreFile();

@@ -53,25 +53,13 @@ namespace VoidCrewShipCustomizer
             get
             {
                 if (_file != null) return _file;
-                string text;
-                if (SafeFile.Read(FilePath, out text) == SafeFile.ReadResult.Unreadable)
+                // A file that does not parse, is empty or holds null is kept as .broken and its
+                // .bak or .tmp brought back, and the next Write leaves that .bak as it is.
+                if (SafeFile.Load(FilePath, "your saved loadouts", out _file) == SafeFile.ReadResult.Unreadable)
                 {
                     // _file stays null and becomes an empty file below. Write then refuses to
                     // save, so the copy on disk survives.
                     _readOnly = true;
-                }
-                else if (text != null)
-                {
-                    try { _file = JsonConvert.DeserializeObject<SavedFile>(text); }
-                    catch (Exception e)
-                    {
-                        Log.Error("Could not understand " + FilePath
-                                  + ", so there are no saved loadouts. The old file is kept as "
-                                  + FilePath + ".broken. Details: " + e.Message);
-                        // The .broken copy must exist before any Write this session, because Write
-                        // replaces the file.
-                        SafeFile.KeepBroken(FilePath);
-                    }
                 }
                 _file = Normalize(_file);
                 return _file;
