@@ -741,9 +741,10 @@ namespace VoidCrewShipCustomizer
                     Sprite icon = weapon.Icon;
                     try
                     {
-                        // The weapon's own crate icon is used if it can be read; otherwise the
+                        // The weapon's own crate icon is used if it is set and can be read; otherwise the
                         // weapon icon is kept.
-                        icon = CompositeWeaponDataContainer.Instance.GetAssetDefById(weapon.Guid, true).BuildBoxIcon;
+                        Sprite box = CompositeWeaponDataContainer.Instance.GetAssetDefById(weapon.Guid, true).BuildBoxIcon;
+                        if (box != null) icon = box;
                     }
                     catch { }
                     list.Add(new Option
