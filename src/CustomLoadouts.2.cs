@@ -46,8 +46,8 @@ internal static class CustomLoadouts
     /// </summary>
     private static bool _otherShipCustomRun;
     /// <summary>
-    /// Set at mission start and read by RememberShip, so a saved run's fabricator level is left
-    /// alone.
+    /// Set at mission start, and as ships 2 to 6 are built before it, and read by RememberShip,
+    /// so a saved run's fabricator level is left alone.
     /// </summary>
     private static bool _missionIsSavedRun;
 
@@ -1023,6 +1023,10 @@ internal static class CustomLoadouts
         ProgressionGuard.SetHostRun(true);
         ModdingUtils.RegisterSessionMod();
         RoomSync.CloseForCustomMission();
+        // Built before OnMissionStarting: the quest terminal's choice tells whether this is a
+        // saved run, since the flag still holds the last mission's.
+        _missionIsSavedRun = Gameplay.Hub.HubQuestManager.Instance != null
+            && Gameplay.Hub.HubQuestManager.Instance.QuestStartType == Gameplay.Hub.HubQuestManager.SessionStartType.PreservedSession;
         RememberShip(hull, loadout, config, which);
         Log.Info(which + " starts with its CUSTOM " + hull.Name + ": " + Describe(config) + ".");
         return loadout;

@@ -1282,6 +1282,10 @@ namespace VoidCrewShipCustomizer
             ProgressionGuard.SetHostRun(true);
             ModdingUtils.RegisterSessionMod();
             RoomSync.CloseForCustomMission();
+            // Built before OnMissionStarting: the quest terminal's choice tells whether this is a
+            // saved run, since the flag still holds the last mission's.
+            _missionIsSavedRun = Gameplay.Hub.HubQuestManager.Instance != null
+                && Gameplay.Hub.HubQuestManager.Instance.QuestStartType == Gameplay.Hub.HubQuestManager.SessionStartType.PreservedSession;
             RememberShip(hull, loadout, config, name);
             Log.Info(name + " starts with its CUSTOM " + hull.Name + ": " + Describe(config) + ".");
             return loadout;
@@ -1295,8 +1299,8 @@ namespace VoidCrewShipCustomizer
         {
             if (!PhotonNetwork.IsMasterClient || session == null) return;
             // RememberShip reads this to zero the fabricator level of a saved run, so it is set
-            // before any ship of this mission is remembered. Ships 2 to 6 remembered by
-            // BuildShipForMission see the value the last OnMissionStarting left.
+            // before ship 1 is remembered. Ships 2 to 6, built before this call, set it in
+            // BuildShipForMission.
             _missionIsSavedRun = preserved != null;
 
             bool customRun = false;
