@@ -741,8 +741,8 @@ namespace VoidCrewShipCustomizer
                     Sprite icon = weapon.Icon;
                     try
                     {
-                        // The weapon's own crate icon is used if it is set and can be read; otherwise the
-                        // weapon icon is kept.
+                        // The weapon's own crate icon is used if it is set and can be read;
+                        // otherwise the weapon icon is kept.
                         Sprite box = CompositeWeaponDataContainer.Instance.GetAssetDefById(weapon.Guid, true).BuildBoxIcon;
                         if (box != null) icon = box;
                     }
