@@ -131,7 +131,7 @@ namespace VoidCrewShipCustomizer {
             // Hosts on protocol 3 or later publish the run id. Matching it against this session
             // stops an old run's flag from pausing another mission, and an empty session id never
             // matches.
-            if (RoomSync.HostProtocol() >= 3 && RoomSync.TryGet("SC_RunId", out id) && id is string s)
+            if (RoomSync.HostProtocol() >= RoomSync.RunIdProtocol && RoomSync.TryGet("SC_RunId", out id) && id is string s)
                 return !string.IsNullOrEmpty(sessionId) && s == sessionId;
 
             object run;

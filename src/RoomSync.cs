@@ -22,7 +22,7 @@ namespace VoidCrewShipCustomizer
     {
         /// <summary>Room property holding the host's CUSTOM choice (hull and loadout), JSON.</summary>
         public const string CustomKey = "SC_Custom";
-        /// <summary>Room property the host uses to tell guests it runs issue #26's fleet.</summary>
+        /// <summary>Room property the host uses to tell guests it runs the fleet.</summary>
         public const string FleetKey = "SC_Fleet";
         /// <summary>Room property telling guests whether the current run is a CUSTOM run.</summary>
         public const string RunKey = "SC_Run";
@@ -194,7 +194,7 @@ namespace VoidCrewShipCustomizer
         private const int ManyShipsProtocol = 4;
         public const int RunIdProtocol = 3;
 
-        /// <summary>The layout a host picked, keyed per ship and hull so each ship keeps its own (issue #26).</summary>
+        /// <summary>The layout a host picked, keyed per ship and hull so each ship keeps its own.</summary>
         public static string LayoutKey(int ship, GUIDUnion hullGuid)
         {
             return LayoutKeyStart + ship + "_" + hullGuid.AsHex();
@@ -217,7 +217,7 @@ namespace VoidCrewShipCustomizer
         {
             if (!SharingLayouts) return;
             var properties = new Hashtable();
-            for (var s = 1; s <= 6; s++)
+            for (var s = 1; s <= CustomLoadouts.MaxShips; s++)
             {
                 if (ship > 0 && s != ship) continue;
                 // Ships 2 to 6 go out only while the fleet runs; s only grows, so the loop can
@@ -545,7 +545,7 @@ namespace VoidCrewShipCustomizer
             // The ship is one digit right after the prefix, which is enough while ships run 1 to
             // 6. For example "SC_Layout3_" followed by the hull's hex gives ship 3.
             ship = key[LayoutKeyStart.Length] - '0';
-            if (ship < 1 || ship > 6 || key[LayoutKeyStart.Length + 1] != '_') return false;
+            if (ship < 1 || ship > CustomLoadouts.MaxShips || key[LayoutKeyStart.Length + 1] != '_') return false;
             try
             {
                 hullGuid = new GUIDUnion(key.Substring(LayoutKeyStart.Length + 2));
@@ -781,14 +781,14 @@ namespace VoidCrewShipCustomizer
             }
             // A host without the mod publishes nothing this guest should follow, so every ship
             // reads as null and the guest stops following.
-            var hostOwnsMods = ProtocolOf(PhotonNetwork.MasterClient) >= OldestProtocol;
+            var hostHasMod = ProtocolOf(PhotonNetwork.MasterClient) >= OldestProtocol;
             if (HostSharesLayouts()) ReadHostLayouts();
-            for (var s = 1; s <= 6; s++)
+            for (var s = 1; s <= CustomLoadouts.MaxShips; s++)
             {
                 object value;
                 TryGet(CustomKeyOf(s), out value);
                 // Ships 2 to 6 follow the host only while the fleet runs.
-                var json = hostOwnsMods && (s == 1 || fleet) ? value as string : null;
+                var json = hostHasMod && (s == 1 || fleet) ? value as string : null;
                 // The host's choice is reapplied only when its JSON changes.
                 if (json == LastCustomJson[s]) continue;
                 LastCustomJson[s] = json;
@@ -809,7 +809,7 @@ namespace VoidCrewShipCustomizer
         }
 
         /// <summary>
-        /// The rule (issue #33): a room cannot have CUSTOM and CLASSIC runs at once. So the moment
+        /// The rule: a room cannot have CUSTOM and CLASSIC runs at once. So the moment
         /// a player joins without the mod while the host has CUSTOM selected, on any ship or as a
         /// saved run, the host takes it back and tells everyone why. Ships 3 to 6 are also taken
         /// back when a player's mod is too old to carry them.
@@ -826,14 +826,14 @@ namespace VoidCrewShipCustomizer
             var without = PlayersWithoutMod(true);
             if (without.Count == 0)
             {
-                // Protocol 1 joiners forbid CUSTOM outright, but issue #26's ships 3 to 6 need
+                // Protocol 1 joiners forbid CUSTOM outright, but the fleet's ships 3 to 6 need
                 // protocol 4.
-                var short3 = fleetShips.Where(s => s >= 3).ToList();
-                if (short3.Count == 0) return;
+                var laterShips = fleetShips.Where(s => s >= 3).ToList();
+                if (laterShips.Count == 0) return;
                 var noManyShips = PlayersWithoutManyShips(true);
                 if (noManyShips.Count == 0) return;
-                CancelShips(short3);
-                PublishNotice("CUSTOM was switched off on " + ShipNames(short3) + ": " +
+                CancelShips(laterShips);
+                PublishNotice("CUSTOM was switched off on " + ShipNames(laterShips) + ": " +
                               string.Join(", ", noManyShips.ToArray()) +
                               " joined with a Ship Customizer older than 0.9.0, and ships 3 to 6 need it.",
                               now: true);
@@ -895,7 +895,7 @@ namespace VoidCrewShipCustomizer
         private static void ApplyHostCustom(string json, int ship)
         {
             var current = CustomLoadouts.ActiveShipOf(ship);
-            var coveringHull = GUIDUnion.Empty();
+            var chosenHull = GUIDUnion.Empty();
             HullConfig config = null;
             HullInfo hull = null;
             HullInfo previous;
@@ -910,7 +910,7 @@ namespace VoidCrewShipCustomizer
                     // the host switching off.
                     if (Catalog.ShipGuids().Contains(guid) && Catalog.TryGetHull(guid, out hull) && CustomLoadouts.TryGetDef(guid, out def))
                     {
-                        coveringHull = guid;
+                        chosenHull = guid;
                         // A missing config falls back to a default HullConfig.
                         config = custom.Config ?? new HullConfig();
                     }
@@ -922,10 +922,10 @@ namespace VoidCrewShipCustomizer
                     Log.Failure("Reading the host's CUSTOM loadout", exception);
                 }
             }
-            CustomLoadouts.SetRemoteChoice(ship, coveringHull, config);
+            CustomLoadouts.SetRemoteChoice(ship, chosenHull, config);
             if (hull != null) CustomLoadouts.Refresh(hull);
             // Same hull as before: only the terminal is refreshed.
-            if (coveringHull == current) { TerminalUi.OnLoadoutChangedRemotely(); return; }
+            if (chosenHull == current) { TerminalUi.OnLoadoutChangedRemotely(); return; }
             // The hull this ship used before is refreshed so it drops the host's loadout.
             if (!current.IsNull && Catalog.TryGetHull(current, out previous)) CustomLoadouts.Refresh(previous);
             if (hull != null)
