@@ -324,11 +324,11 @@ namespace VoidCrewShipCustomizer
             var taken = config.Clone().Normalized();
             List<Issue> removed = Check(hull, taken, true);
             if (removed.Count == 0) return taken;
-            string heard = Summary(ship, removed);
-            Log.Info(heard + " In detail: " + string.Join("; ", removed.Select(i => i.Name + " (" + i.Where + "): " + i.Why).ToArray()));
+            string summary = Summary(ship, removed);
+            Log.Info(summary + " In detail: " + string.Join("; ", removed.Select(i => i.Name + " (" + i.Where + "): " + i.Why).ToArray()));
             // Notes pile up for every ship fixed this mission, and the whole list is published
             // each time, so the room notice always holds all of them. OnHubLoaded clears them.
-            MissionNotes.Add(heard);
+            MissionNotes.Add(summary);
             RoomSync.PublishNotice(string.Join("\n", MissionNotes.ToArray()), false);
             return taken;
         }
@@ -338,7 +338,7 @@ namespace VoidCrewShipCustomizer
             // The ship's name is used in a team match or for ships from index 2 on. Any other case
             // gets the generic wording.
             string who = (FleetLink.IsTeamMatch || ship >= 2) ? FleetLink.ShipName(ship) + "'s CUSTOM loadout" : "the CUSTOM ship";
-            var heard = new List<string>();
+            var parts = new List<string>();
             // Only refused options count here, and identical names are merged: three of the same
             // mine read "3x" followed by the name.
             var gone = removed.Where(i => i.Option != null).GroupBy(i => i.Name)
@@ -346,9 +346,9 @@ namespace VoidCrewShipCustomizer
             // Beyond 8 names the list shows 7 plus a count, so 10 names read as seven names and "3
             // more". Exactly 8 are all shown.
             if (gone.Count > 8) gone = gone.Take(7).Concat(new[] { (gone.Count - 7) + " more" }).ToList();
-            if (gone.Count > 0) heard.Add("without " + string.Join(", ", gone.ToArray()));
-            heard.AddRange(removed.Where(i => i.Instead != null).Select(i => "with " + i.Instead));
-            return "Match rules: " + who + " starts " + string.Join("; ", heard.ToArray()) + ".";
+            if (gone.Count > 0) parts.Add("without " + string.Join(", ", gone.ToArray()));
+            parts.AddRange(removed.Where(i => i.Instead != null).Select(i => "with " + i.Instead));
+            return "Match rules: " + who + " starts " + string.Join("; ", parts.ToArray()) + ".";
         }
 
         /// <summary>The notices of this mission's loadout changes.</summary>
@@ -414,14 +414,13 @@ namespace VoidCrewShipCustomizer
             if (!FleetLink.ShipRulesActive) { rules.Add(Rule("THE HOST'S RULES", "None set: everything else is allowed.")); return rules; }
             int[] tiers = Enumerable.Range(1, 3).Where(t => FleetLink.IsTierAllowed(t)).ToArray();
             rules.Add(Rule("TIERS", tiers.Length == 3 ? "All tiers." : tiers.Length == 0 ? "No tiered weapons, modules or items." : "Only " + string.Join(" and ", tiers.Select(t => "tier " + t + " (" + TierName(t) + ")").ToArray()) + "."));
-            string[] take = Categories.Where(c => !FleetLink.IsCategoryAllowed(c)).ToArray();
-            rules.Add(Rule("CATEGORIES", take.Length == 0 ? "All allowed." : "Not allowed: " + string.Join(", ", take) + "."));
+            string[] refused = Categories.Where(c => !FleetLink.IsCategoryAllowed(c)).ToArray();
+            rules.Add(Rule("CATEGORIES", refused.Length == 0 ? "All allowed." : "Not allowed: " + string.Join(", ", refused) + "."));
             // Lines with fewer than four fields are skipped, because the name is the fourth field.
             var named = RuleOptions().Select(line => line.Split('|')).Where(parts => parts.Length >= 4 && !FleetLink.IsItemAllowed(parts[0])).Select(parts => parts[3]).ToArray();
             rules.Add(Rule("BANNED", named.Length == 0 ? "Nothing on its own." : named.Length + ": " + string.Join(", ", named.Take(8).ToArray()) + (named.Length > 8 ? ", ..." : ".")));
-            // Asking for level 2 gives the highest fabricator level allowed, on the assumption
-            // that 2 is the top level.
-            rules.Add(Rule("FABRICATOR", "Up to " + CustomLoadouts.FabricatorLevelName(AllowedFabricatorLevel(2)) + "."));
+            // Asking for the top level gives the highest fabricator level allowed.
+            rules.Add(Rule("FABRICATOR", "Up to " + CustomLoadouts.FabricatorLevelName(AllowedFabricatorLevel(HullConfig.MaxFabricatorLevel)) + "."));
             int alloys = FleetLink.MaxStartAlloys;
             // int.MaxValue stands for no limit and a negative value for the game's own amount
             // only.

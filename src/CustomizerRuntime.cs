@@ -153,7 +153,7 @@ namespace VoidCrewShipCustomizer
                 if (_shipCount == null) return 2;
                 // Fleet's count is clamped to 1..6, so a reply of 0 gives 1 and a reply of 9 gives
                 // 6; a failed call falls back to 1.
-                return Math.Max(1, Math.Min(Call(_shipCount, 1), 6));
+                return Math.Max(1, Math.Min(Call(_shipCount, 1), CustomLoadouts.MaxShips));
             }
         }
 
@@ -478,7 +478,7 @@ namespace VoidCrewShipCustomizer
         public static int FabricatorMaxLevel
         {
             // A failed call returns 2 too, the same cap as an older API.
-            get { return _fabricatorMaxLevel == null ? 2 : Call(_fabricatorMaxLevel, 2); }
+            get { return _fabricatorMaxLevel == null ? HullConfig.MaxFabricatorLevel : Call(_fabricatorMaxLevel, HullConfig.MaxFabricatorLevel); }
         }
 
         /// <summary>The most resource alloys a ship may take off the loadout screen; unlimited when

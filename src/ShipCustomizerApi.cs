@@ -114,7 +114,7 @@ namespace VoidCrewShipCustomizer
                 // a loadout cannot fit before being told only the host can check.
                 if (!FleetLink.Running) return $"Void Crew Fleet isn't running, so there is no ship {ship}.";
                 // Only ships 2 to 6 can take CUSTOM here.
-                if (ship < 2 || ship > 6) return $"There is no ship {ship} that CUSTOM can be chosen for.";
+                if (ship < 2 || ship > CustomLoadouts.MaxShips) return $"There is no ship {ship} that CUSTOM can be chosen for.";
                 HullInfo hull;
                 if (GetDef(loadout) == null || !CustomLoadouts.TryGetHullOfCustomGuid(loadout, out hull)) return "That CUSTOM loadout isn't available.";
                 string why = CustomLoadouts.WrongType(ship, hull);
@@ -162,7 +162,7 @@ namespace VoidCrewShipCustomizer
             try
             {
                 // A ship out of range is left as it is: neither turned on nor off.
-                if (ship < 2 || ship > 6) return;
+                if (ship < 2 || ship > CustomLoadouts.MaxShips) return;
                 HullInfo hull;
                 // Any other guid, such as one of the game's own loadouts, turns CUSTOM off for
                 // that ship.
@@ -218,7 +218,7 @@ namespace VoidCrewShipCustomizer
                 // not a CUSTOM guid, or a failure. Callers must tell it apart from 0.
                 return !FleetLink.Running
                     || ship < 2
-                    || ship > 6
+                    || ship > CustomLoadouts.MaxShips
                     || GetDef(loadout) == null
                     || !CustomLoadouts.TryGetHullOfCustomGuid(loadout, out hull)
                     ? -1
