@@ -132,9 +132,9 @@ namespace VoidCrewShipCustomizer
             // This holds the hull shown before this call. Overlays close when no CUSTOM hull is
             // shown, or when one CUSTOM hull replaces another. Going from no hull to a hull, or
             // redrawing the same hull, keeps them open and only refreshes an open storage panel.
-            var shipChanged = _shownHull;
+            var previousHull = _shownHull;
             _shownHull = CustomLoadouts.TryGetHull(def, out hull) ? hull : null;
-            if (_shownHull == null || (shipChanged != null && shipChanged != _shownHull))
+            if (_shownHull == null || (previousHull != null && previousHull != _shownHull))
             {
                 CloseOverlays();
             }
@@ -772,12 +772,12 @@ namespace VoidCrewShipCustomizer
             {
                 // The player is managing every hardpoint: each pick (an empty, a fit, or a
                 // replacement) lands back on the hardpoint list.
-                foreach (var picker in entries.Where(e => e.OnPick != null))
+                foreach (var entry in entries.Where(e => e.OnPick != null))
                 {
                     // The wrapped pick is captured before OnPick is replaced. Reading
-                    // picker.OnPick inside the new lambda would make it call itself.
-                    var pick = picker.OnPick;
-                    picker.OnPick = () =>
+                    // entry.OnPick inside the new lambda would make it call itself.
+                    var pick = entry.OnPick;
+                    entry.OnPick = () =>
                     {
                         pick();
                         OpenHardpointList(hull);
@@ -803,7 +803,7 @@ namespace VoidCrewShipCustomizer
             var subtitle = (currentOption != null ? "Fitted: " + currentOption.Name + ". Pick a replacement, or empty it." : "Empty. Pick what to fit here.") +
                 " " + CustomLoadouts.PowerLine(hull, config) + ".";
             subtitle += BreaksRulesNote(currentOption);
-            if (socket.Overlaps.Any(i => (int)hull.Sockets[i].Size < (int)socket.Size))
+            if (socket.Overlaps.Any(i => hull.Sockets[i].Size < socket.Size))
             {
                 subtitle += " A smaller module takes one part of this hardpoint.";
             }
@@ -1027,17 +1027,17 @@ namespace VoidCrewShipCustomizer
                 {
                     return;
                 }
-                var slots = Catalog.ContentSlotsOf(module).Count;
+                var slotCount = Catalog.ContentSlotsOf(module).Count;
                 List<string> current;
                 if (!c.Contents.TryGetValue(socket.Index, out current) || current == null)
                 {
                     // The usual contents are cut to the module's slot count, then padded with
                     // blanks. Example: 3 slots and usual ["a", "b"] give ["a", "b", ""] before the
                     // one slot is set.
-                    current = Catalog.UsualContents(module).Take(slots).ToList();
+                    current = Catalog.UsualContents(module).Take(slotCount).ToList();
                     c.Contents[socket.Index] = current;
                 }
-                while (current.Count < slots)
+                while (current.Count < slotCount)
                 {
                     current.Add("");
                 }
@@ -1170,8 +1170,8 @@ namespace VoidCrewShipCustomizer
         {
             // The toolbar sits in the anchor's parent; without one, or without a CUSTOM hull, it
             // is taken off but kept for reuse.
-            var terminal = _anchor != null ? _anchor.parent : null;
-            if (_shownHull == null || terminal == null)
+            var parent = _anchor != null ? _anchor.parent : null;
+            if (_shownHull == null || parent == null)
             {
                 if (_toolbar != null)
                 {
@@ -1249,10 +1249,10 @@ namespace VoidCrewShipCustomizer
 
             // It is re-parented only when the terminal element changed, then raised above the
             // terminal's redrawn content.
-            if (_toolbar.parent != terminal)
+            if (_toolbar.parent != parent)
             {
                 _toolbar.RemoveFromHierarchy();
-                terminal.Add(_toolbar);
+                parent.Add(_toolbar);
             }
             _toolbar.BringToFront();
             foreach (var child in _toolbar.Children())
@@ -1417,7 +1417,7 @@ namespace VoidCrewShipCustomizer
             var editable = CustomLoadouts.CanEdit(hull);
             var entries = new List<PickerPanel.Entry>();
             foreach (var socket in hull.Sockets.Where(s => fitted.Contains(s.Index) || offered.Contains(s.Index))
-                .OrderBy(s => s.Group).ThenByDescending(s => (int)s.Size).ThenBy(s => s.Index))
+                .OrderBy(s => s.Group).ThenByDescending(s => s.Size).ThenBy(s => s.Index))
             {
                 Option option = null;
                 string fitCode;
@@ -1556,7 +1556,7 @@ namespace VoidCrewShipCustomizer
                 var max = FleetLink.MaxStartAlloys;
                 // Only a finite ceiling is added. A negative ceiling means game alloys only, and
                 // int.MaxValue means any amount; neither is a choosable amount.
-                if (max >= 0 && max <= 100000)
+                if (max >= 0 && max <= HullConfig.MaxAlloys)
                 {
                     amounts.Add(max);
                 }
@@ -1571,9 +1571,9 @@ namespace VoidCrewShipCustomizer
             var ship = CustomLoadouts.TerminalShip;
             // The alloys line is only offered where the game reads a later ship's own alloys; ship
             // 1 always gets it.
-            var editableShip = ship < 2 || FleetLink.ReadsShip2Alloys || FleetLink.KnowsManyShips;
+            var alloysOffered = ship < 2 || FleetLink.ReadsShip2Alloys || FleetLink.KnowsManyShips;
             var entries = new List<PickerPanel.Entry>();
-            if (editableShip)
+            if (alloysOffered)
             {
                 // An amount of -1 stands for the game's own starting alloys.
                 entries.Add(AlloyEntry(hull, -1, config.Alloys, "GAME DEFAULT",
@@ -1591,7 +1591,7 @@ namespace VoidCrewShipCustomizer
                 "Fully upgraded: everything it can print, at its fastest."
             };
             // Levels 0 to 2 match the three detail lines above.
-            for (var level = 0; level <= 2; level++)
+            for (var level = 0; level <= HullConfig.MaxFabricatorLevel; level++)
             {
                 var chosen = level;
                 var isCurrent = config.FabricatorLevel == level;
@@ -1605,7 +1605,7 @@ namespace VoidCrewShipCustomizer
                     OnPick = () => Edit(hull, c => c.FabricatorLevel = chosen, "fabricator")
                 }, MatchRules.FabricatorLevelAllowed(level)));
             }
-            var subtitle = !editableShip
+            var subtitle = !alloysOffered
                 ? FleetLink.ShipName(ship) + "'s fabricator level. Its own starting alloys need a newer " +
                   "Void Crew Fleet; until then both ships start with ship 1's."
                 : (ship >= 2 ? "What " + FleetLink.ShipName(ship) + "'s fabricator starts with" : "What the ship's fabricator starts with") +
@@ -1616,7 +1616,7 @@ namespace VoidCrewShipCustomizer
                 // A negative limit means the game's alloys only; int.MaxValue means no limit.
                 var rule = limit < 0 ? "the game's own alloys only" : limit == int.MaxValue ? "any alloys" : "up to " + limit + " alloys";
                 subtitle += " This match allows " + rule + " and a fabricator up to " +
-                    CustomLoadouts.FabricatorLevelName(MatchRules.AllowedFabricatorLevel(2)) + ".";
+                    CustomLoadouts.FabricatorLevelName(MatchRules.AllowedFabricatorLevel(HullConfig.MaxFabricatorLevel)) + ".";
             }
             OpenPicker("FABRICATOR", subtitle, entries, null, true, () => OpenFabricatorPicker(hull));
         }
@@ -1657,7 +1657,7 @@ namespace VoidCrewShipCustomizer
         private static void OpenSavePicker(HullInfo hull, string tab = "SAVE")
         {
             var entries = new List<PickerPanel.Entry>();
-            for (var slot = 1; slot <= 10; slot++)
+            for (var slot = 1; slot <= SavedLoadouts.SlotCount; slot++)
             {
                 var slotNumber = slot;
                 var saved = SavedLoadouts.Get(hull, slot);
@@ -1735,7 +1735,7 @@ namespace VoidCrewShipCustomizer
         private static void CopyShareCode(HullInfo hull)
         {
             var code = ShareCodes.Make(hull.ShipGuid.AsHex(), CustomLoadouts.ConfigToShow(hull));
-            UnityEngine.GUIUtility.systemCopyBuffer = code;
+            GUIUtility.systemCopyBuffer = code;
             Toast("Share code copied (" + code.Length + " characters). Paste it anywhere; LOAD LOADOUT > " +
                 "PASTE A SHARE CODE brings it in on a " + hull.Name + ".");
         }
@@ -1754,7 +1754,7 @@ namespace VoidCrewShipCustomizer
             string shipGuid;
             HullConfig config;
             string error;
-            if (!ShareCodes.TryRead(UnityEngine.GUIUtility.systemCopyBuffer, out shipGuid, out config, out error))
+            if (!ShareCodes.TryRead(GUIUtility.systemCopyBuffer, out shipGuid, out config, out error))
             {
                 Toast("Nothing was loaded: " + error + ".");
                 return;
