@@ -44,14 +44,14 @@ namespace VoidCrewShipCustomizer
         const int MaxContentSlots = 16;
 
         /// <summary>The game's private header and body text of a context panel.</summary>
-        static readonly System.Reflection.FieldInfo HeaderTextField =
+        static readonly FieldInfo HeaderTextField =
             AccessTools.Field(typeof(ContextInfo), "headerTextDefaultable");
 
         /// <summary>
         /// Null when the game has no such field; every use checks first, and the panel text is left
         /// as it was.
         /// </summary>
-        static readonly System.Reflection.FieldInfo BodyTextField =
+        static readonly FieldInfo BodyTextField =
             AccessTools.Field(typeof(ContextInfo), "bodyTextDefaultable");
 
         /// <summary>
@@ -510,48 +510,47 @@ namespace VoidCrewShipCustomizer
 
                 // Where the change began: the baseline the changer sent. Without one, every part that
                 // differs from the room's current layout counts as changed.
-                var refused = new List<string>();
+                var applied = new List<string>();
                 var contested = new List<string>();
                 HullConfig config;
-                // From here on, refused collects the parts of this change that are applied and
+                // From here on, applied collects the parts of this change that go through and
                 // contested the parts kept as others left them. A part this same actor was the
                 // last to set is passed as its own to overwrite.
                 if (edit.Base != null)
                     config = LayoutMerge.Merge(current, edit.Base, edit.Config, asked, hull.Sockets, RackSlots(hull),
-                          part => LastEditorActor(hull, edit.Ship, part) == actor, refused, contested);
+                          part => LastEditorActor(hull, edit.Ship, part) == actor, applied, contested);
                 else
                 {
                     // Without a baseline the whole sanitized change applies, and every part that
-                    // differs from the room's current layout is listed in refused, which here
-                    // holds the applied parts.
-                    refused.AddRange(LayoutMerge.Changed(current, asked, hull.Sockets, RackSlots(hull)));
+                    // differs from the room's current layout is listed in applied.
+                    applied.AddRange(LayoutMerge.Changed(current, asked, hull.Sockets, RackSlots(hull)));
                     config = asked;
                 }
 
                 // Each contested part is named with who holds it; parts refused in the loop below
                 // get their own reason.
                 var reasons = contested.ToDictionary(p => p, p => EditorOf(hull, edit.Ship, p));
-                var neighbours = DoubledSingles(hull, config, refused);
+                var neighbours = DoubledSingles(hull, config, applied);
                 // Putting a doubled part back to the current layout can bring back a
                 // single-instance module that now collides with another applied part, so this
-                // checks again. Each pass takes at least one part out of refused, so the loop
+                // checks again. Each pass takes at least one part out of applied, so the loop
                 // ends.
                 while (neighbours.Count > 0)
                     {
                         foreach (var n in neighbours)
                         {
                             LayoutMerge.Copy(current, config, hull.Sockets, n.Key);
-                            refused.Remove(n.Key);
+                            applied.Remove(n.Key);
                             contested.Add(n.Key);
                             reasons[n.Key] = "one " + n.Value + " per ship";
                         }
-                        neighbours = DoubledSingles(hull, config, refused);
+                        neighbours = DoubledSingles(hull, config, applied);
                     }
                 refusals = contested.Select(p => PartName(hull, p) + " (" + reasons[p] + ")").ToList();
                 if (contested.Count > 0)
                     Log.Info("Kept what others changed first, instead of " + who + "'s change: "
                         + string.Join(", ", refusals.ToArray()) + ".");
-                if (refused.Count == 0)                  // nothing of theirs applies: only the refusals go back
+                if (applied.Count == 0)                  // nothing of theirs applies: only the refusals go back
                 {
                     OnEdited(hull, actor, edit.N, edit.Ship, refusals);
                     return;
@@ -559,7 +558,7 @@ namespace VoidCrewShipCustomizer
 
                 LoadoutStore.Set(hull, config, edit.Ship);
                 // Only the applied parts are recorded as this player's.
-                NoteEditors(hull, edit.Ship, refused, who, actor);
+                NoteEditors(hull, edit.Ship, applied, who, actor);
             }
 
             // A FollowShip1 edit reaches this point with no refusals.
@@ -1115,7 +1114,7 @@ namespace VoidCrewShipCustomizer
         /// <summary>The extra data a weapon is spawned with: a reference to its composite weapon data.</summary>
         static JObject WeaponData(GUIDUnion weapon)
         {
-            var def = ResourceAssets.CompositeWeaponDataContainer.Instance.GetAssetDefById(weapon);
+            var def = CompositeWeaponDataContainer.Instance.GetAssetDefById(weapon);
             return JObject.FromObject(new CompositeWeaponDataRef(def.Ref));
         }
 
@@ -1624,7 +1623,7 @@ namespace VoidCrewShipCustomizer
 
                 // Capped at tier 2 and at the last tier the mission has: level 2 with two tiers
                 // gives tier 1, MK II, logged as the highest this mission has.
-                int tier = Math.Max(0, Math.Min(level, Math.Min(2, fabricator.ResolvedFabricatorTiers.Count - 1)));
+                int tier = Math.Max(0, Math.Min(level, Math.Min(HullConfig.MaxFabricatorLevel, fabricator.ResolvedFabricatorTiers.Count - 1)));
                 if (fabricator.CurrentTier != tier)
                     fabricator.SetFabricatorTier(tier);
                 Log.Info(which + "'s fabricator starts at " + FabricatorLevelName(tier)
