@@ -159,13 +159,13 @@ namespace VoidCrewShipCustomizer
             // nothing else is available.
             hull.Presets.AddRange(loadouts.Where(p => !listed.Contains(p)));
             // the base loadout is the game's default one if it belongs to this ship, otherwise the first listed one
-            ShipLoadoutDataDef fallback = null;
-            try { fallback = container.GetDefault(); } catch { }
+            ShipLoadoutDataDef gameDefault = null;
+            try { gameDefault = container.GetDefault(); } catch { }
             // The game's default loadout is only used if it belongs to this ship. Otherwise the
             // lowest-rank listed loadout is used, and if none is listed, the first loadout found
             // for the ship.
-            hull.BasePreset = fallback != null && loadouts.Contains(fallback)
-                ? fallback
+            hull.BasePreset = gameDefault != null && loadouts.Contains(gameDefault)
+                ? gameDefault
                 : hull.RegularPresets.FirstOrDefault() ?? loadouts[0];
             // the hardpoints are sockets on the ship prefab
             var referenceShip = hull.BasePreset.Asset.ShipLoadout.ReferenceShip.Asset;
@@ -330,12 +330,12 @@ namespace VoidCrewShipCustomizer
                 {
                     try
                     {
-                        CarryableRef f = def.Asset.ShipLoadout.HomunculusOverride;
-                        if (f == null || f.IsNull || !seen.Add(f.AssetGuid))
+                        CarryableRef homunculus = def.Asset.ShipLoadout.HomunculusOverride;
+                        if (homunculus == null || homunculus.IsNull || !seen.Add(homunculus.AssetGuid))
                         {
                             continue;
                         }
-                        Option option = ItemOption(f.AssetGuid, "HOMUNCULUS", 0);
+                        Option option = ItemOption(homunculus.AssetGuid, "HOMUNCULUS", 0);
                         if (option != null)
                         {
                             list.Add(option);
@@ -521,14 +521,14 @@ namespace VoidCrewShipCustomizer
             try
             {
                 var def = ModuleContainer.Instance.GetAssetDefById(guid, false);
-                CellModule cell = def != null ? def.Asset : null;
-                if (cell != null && TryGetSize(cell.BuildingConstraints, out BuildSize size))
+                CellModule module = def != null ? def.Asset : null;
+                if (module != null && TryGetSize(module.BuildingConstraints, out BuildSize size))
                 {
                     option.HasSize = true;
                     option.Size = size;
-                    option.SingleInstance = cell.BuildingConstraints.AllowOnlySingleInstance;
-                    option.ModuleType = cell.GetType();
-                    ReadPower(option, cell);
+                    option.SingleInstance = module.BuildingConstraints.AllowOnlySingleInstance;
+                    option.ModuleType = module.GetType();
+                    ReadPower(option, module);
                 }
             }
             catch (Exception ex)
@@ -865,8 +865,7 @@ namespace VoidCrewShipCustomizer
             {
                 return true;
             }
-            CarryablesSocket slot = shelf.Slots[0];
-            return SocketAccepts(slot, item, shelf.AcceptCache, true, shelf.Name);
+            return SocketAccepts(shelf.Slots[0], item, shelf.AcceptCache, true, shelf.Name);
         }
 
         public static bool SocketAccepts(CarryablesSocket slot, Option item, Dictionary<string, bool> cache, bool whenUnsure, string what)
@@ -1100,24 +1099,24 @@ namespace VoidCrewShipCustomizer
         /// </summary>
         public static List<string> UsualContents(Option option)
         {
-            var set = new List<string>();
+            var codes = new List<string>();
             JObject entry;
             if (option == null || !Settings.CopyPresetModuleContents.Value || !TryGetPresetContents(option.Guid, out entry))
             {
-                return set;
+                return codes;
             }
             try
             {
                 ShipSocketEntry socket = entry.ToObject<ShipSocketEntry>();
                 if (socket.Upgrades == null)
                 {
-                    return set;
+                    return codes;
                 }
                 foreach (ShipAssetRef upgrade in socket.Upgrades)
                 {
                     // Every upgrade keeps its position; an upgrade that cannot be copied becomes
                     // "" so later codes stay aligned with their sockets.
-                    set.Add(upgrade != null && !upgrade.IsNull && CanSpawn(upgrade.AssetGuid) && IsDefaultContent(upgrade)
+                    codes.Add(upgrade != null && !upgrade.IsNull && CanSpawn(upgrade.AssetGuid) && IsDefaultContent(upgrade)
                         ? CodeFor(upgrade) : "");
                 }
             }
@@ -1125,7 +1124,7 @@ namespace VoidCrewShipCustomizer
             {
                 Log.Verbose("Could not read the usual contents of " + option.Name + ": " + ex.Message);
             }
-            return set;
+            return codes;
         }
 
         /// <summary>
@@ -1301,7 +1300,7 @@ namespace VoidCrewShipCustomizer
         {
             var upgrades = entry["Upgrades"] as JArray;
             return upgrades != null && upgrades.Any(u =>
-                u is JObject o && o["AssetRef"] is JObject r && !new GUIDUnion((r["AssetGuid"])?.ToString()).IsNull);
+                u is JObject o && o["AssetRef"] is JObject r && !new GUIDUnion(r["AssetGuid"]?.ToString()).IsNull);
         }
 
         public static ContextInfo ContextOf(GUIDUnion guid)

@@ -69,18 +69,18 @@ namespace VoidCrewShipCustomizer
             foreach (SocketInfo start in sockets)
             {
                 if (start.Group >= 0) continue;
-                Stack<SocketInfo> queue = new Stack<SocketInfo>();
+                Stack<SocketInfo> stack = new Stack<SocketInfo>();
                 start.Group = groups;
-                queue.Push(start);
-                while (queue.Count > 0)
+                stack.Push(start);
+                while (stack.Count > 0)
                 {
                     // Overlaps holds list positions, while other methods compare them with Index.
                     // Index must therefore equal a socket's position in the list.
-                    foreach (int other in queue.Pop().Overlaps)
+                    foreach (int other in stack.Pop().Overlaps)
                     {
                         if (sockets[other].Group >= 0) continue;
                         sockets[other].Group = groups;
-                        queue.Push(sockets[other]);
+                        stack.Push(sockets[other]);
                     }
                 }
                 groups++;

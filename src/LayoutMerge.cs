@@ -51,14 +51,14 @@ namespace VoidCrewShipCustomizer
                 // "3=code[a,b];5=code". Empty hardpoints are left out.
                 foreach (SocketInfo socket in sockets.Where(s => s.Group == group).OrderBy(s => s.Index))
                 {
-                    string contour;
-                    if (config.Slots == null || !config.Slots.TryGetValue(socket.Index, out contour) || string.IsNullOrEmpty(contour)) continue;
+                    string code;
+                    if (config.Slots == null || !config.Slots.TryGetValue(socket.Index, out code) || string.IsNullOrEmpty(code)) continue;
                     List<string> contents;
                     // A hardpoint with an empty contents list prints "[]", which differs from one
                     // with no contents entry.
                     string stocked = config.Contents != null && config.Contents.TryGetValue(socket.Index, out contents) && contents != null
                         ? "[" + string.Join(",", contents.ToArray()) + "]" : "";
-                    groupParts.Add(socket.Index + "=" + contour + stocked);
+                    groupParts.Add(socket.Index + "=" + code + stocked);
                 }
                 return string.Join(";", groupParts.ToArray());
             }
@@ -134,9 +134,9 @@ namespace VoidCrewShipCustomizer
                     // ends up empty in to.
                     to.Slots.Remove(socket.Index);
                     to.Contents.Remove(socket.Index);
-                    string contour;
-                    if (from.Slots != null && from.Slots.TryGetValue(socket.Index, out contour) && !string.IsNullOrEmpty(contour))
-                        to.Slots[socket.Index] = contour;
+                    string code;
+                    if (from.Slots != null && from.Slots.TryGetValue(socket.Index, out code) && !string.IsNullOrEmpty(code))
+                        to.Slots[socket.Index] = code;
                     List<string> contents;
                     if (from.Contents != null && from.Contents.TryGetValue(socket.Index, out contents) && contents != null)
                         to.Contents[socket.Index] = contents.ToList();
