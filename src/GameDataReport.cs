@@ -201,10 +201,10 @@ namespace VoidCrewShipCustomizer
                         if (entry == null || entry.Module == null || entry.Module.IsNull) continue;
                         // A module unknown to the catalog prints "?" and its raw asset GUID
                         // instead of a name and code.
-                        Option contour = Catalog.OptionFor(entry);
+                        Option module = Catalog.OptionFor(entry);
                         int stocked = entry.Upgrades != null ? entry.Upgrades.Count(u => u != null && !u.IsNull) : 0;
                         text.AppendLine(string.Format("      hardpoint #{0}: {1} ({2}){3}", entry.SocketId,
-                            contour != null ? contour.Name : "?", contour != null ? contour.Code : entry.Module.AssetGuid.ToString(),
+                            module != null ? module.Name : "?", module != null ? module.Code : entry.Module.AssetGuid.ToString(),
                             stocked > 0 ? ", stocked with " + string.Join(", ", entry.Upgrades.Where(u => u != null && !u.IsNull).Select(u => NameOfItem(Catalog.CodeFor(u))).ToArray()) : ""));
                         if (entry.BuildBox != null && !entry.BuildBox.IsNull)
                             text.AppendLine("      hardpoint #" + entry.SocketId + " also has a crate: " + entry.BuildBox.AssetGuid);

@@ -121,7 +121,7 @@ namespace VoidCrewShipCustomizer
         public static ReadResult Read(string path, out string text)
         {
             text = null;
-            string copy = path + ".tmp";
+            string tmp = path + ".tmp";
             const int attempts = 5;
             // At most four waits of 100 ms (0.4 s), because the last attempt never sleeps.
             for (int tried = 0; tried < attempts; tried++)
@@ -135,10 +135,10 @@ namespace VoidCrewShipCustomizer
                         text = File.ReadAllText(path);
                         return ReadResult.Ok;
                     }
-                    if (File.Exists(copy))
+                    if (File.Exists(tmp))
                     {
-                        text = File.ReadAllText(copy);
-                        Log.Warn($"Found {copy} without {Path.GetFileName(path)} (a save that was cut short) and used it.");
+                        text = File.ReadAllText(tmp);
+                        Log.Warn($"Found {tmp} without {Path.GetFileName(path)} (a save that was cut short) and used it.");
                         return ReadResult.Ok;
                     }
                     return ReadResult.Ok; // nothing there yet: the normal state for a file that is only saved once there is something to say
@@ -173,10 +173,10 @@ namespace VoidCrewShipCustomizer
         {
             // On the first save the mod's folder may not exist yet.
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            string copy = path + ".tmp";
+            string tmp = path + ".tmp";
             byte[] bytes = new UTF8Encoding(false).GetBytes(text);
             // FileMode.Create truncates a ".tmp" that an earlier save left behind.
-            using (FileStream stream = new FileStream(copy, FileMode.Create, FileAccess.Write, FileShare.None))
+            using (FileStream stream = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
             {
                 stream.Write(bytes, 0, bytes.Length);
                 // The bytes must reach the disk before the names are swapped. Otherwise a power
@@ -189,7 +189,7 @@ namespace VoidCrewShipCustomizer
             // place instead.
             if (!File.Exists(path))
             {
-                File.Move(copy, path);
+                File.Move(tmp, path);
                 Damaged.Remove(path);
                 return;
             }
@@ -198,12 +198,12 @@ namespace VoidCrewShipCustomizer
             {
                 // No backup name: the damaged text survives only as ".broken", and the existing
                 // ".bak" stays the last good copy.
-                File.Replace(copy, path, null, true);
+                File.Replace(tmp, path, null, true);
                 Damaged.Remove(path);
                 return;
             }
 
-            File.Replace(copy, path, path + ".bak", true);
+            File.Replace(tmp, path, path + ".bak", true);
         }
 
         /// <summary>Copies the file (or, when it is missing, its ".tmp") to "&lt;name&gt;.broken", replacing an older one. Failures are ignored.</summary>
