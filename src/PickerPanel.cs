@@ -149,14 +149,14 @@ namespace VoidCrewShipCustomizer
 
             // A busy list opens narrowed to the first category rather than a
             // wall to scroll; small lists show everything.
-            string firstCat = _entries.Count(e => !e.Pinned) > ManyRows
+            string defaultTab = _entries.Count(e => !e.Pinned) > ManyRows
                 ? categories.FirstOrDefault() : AllTab;
             // With zero or one category there is no ALL tab and _tab stays null, which shows every
             // non-pinned entry. A wanted tab is kept only if it is ALL or a category that still
             // exists.
             _tab = categories.Count > 1
                 ? (wantedTab == AllTab || categories.Contains(wantedTab)
-                    ? wantedTab : firstCat)
+                    ? wantedTab : defaultTab)
                 : null;
             foreach (string name in _tabButtons.Keys) StyleTab(name);
         }

@@ -156,8 +156,7 @@ internal sealed class StoragePanel
                 // A stored list shorter than the shelf fills the rest with empty slots. Entries
                 // past the shelf's slot count are never drawn.
                 var saved = contents is not null && i < contents.Count ? contents[i] : "";
-                var tile = MakeTile(shelf, i, saved, editable);
-                grid.Add(tile);
+                grid.Add(MakeTile(shelf, i, saved, editable));
             }
             _scroll.Add(grid);
         }
@@ -174,13 +173,13 @@ internal sealed class StoragePanel
         // resolve counts as unfilled and is shown as UNKNOWN.
         bool filled = !string.IsNullOrEmpty(code) && Catalog.TryGetOption(code, out item);
         // Only resolved items are checked, so an UNKNOWN slot never gets the NOT ALLOWED mark.
-        bool censored = filled && _notAllowed != null && _notAllowed(code);
+        bool notAllowed = filled && _notAllowed != null && _notAllowed(code);
 
         // Items the host does not allow are drawn with a warning border rather than hidden.
         Color frame = filled ? Ui.RarityColor(item!.Rarity) : new Color(1f, 1f, 1f, 0.12f);
         // The warning replaces the rarity colour. Because it is stored in `Frame`, `Unlight`
         // restores the warning after a drag passes over.
-        if (censored) frame = Ui.Warning;
+        if (notAllowed) frame = Ui.Warning;
 
         var box = Box(filled);
         Ui.Border(box, 2f, frame);
@@ -227,7 +226,7 @@ internal sealed class StoragePanel
         slotNumber.style.flexShrink = 0f;
         slotNumber.style.marginLeft = 0f;
         corner.Add(slotNumber);
-        if (censored)
+        if (notAllowed)
         {
             var warning = Ui.Label("NOT ALLOWED", 11, Ui.Warning, bold: true);
             warning.style.marginLeft = 4f;
@@ -292,7 +291,7 @@ internal sealed class StoragePanel
     internal const string DoesntFitTag = "DOESN'T FIT THIS RACK";
 
     /// Whether the pointer has moved far enough from the press to start a drag.
-    internal static bool PastDragThreshold(float dx, float dy) => dx * dx + dy * dy >= 16f * 16f;
+    internal static bool PastDragThreshold(float dx, float dy) => dx * dx + dy * dy >= DragThreshold * DragThreshold;
 
     private static readonly Color DropHere = new(0.741f, 0.906f, 0.984f, 1f);
     private const float TileSize = 132f;
