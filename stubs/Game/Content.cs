@@ -153,7 +153,7 @@ namespace VoidCrew.Level.Data.Entities
             Builders.Clear();
             Ships.Clear();
             WeaponsByCore.Clear();
-            ResourceAssets.CloneStarObjectContainer.Instance = new CloneStarObjectContainer();
+            CloneStarObjectContainer.Instance = new CloneStarObjectContainer();
             ShipLoadoutDataContainer.Instance = new ShipLoadoutDataContainer();
             CompositeWeaponDataContainer.Instance = new CompositeWeaponDataContainer();
             ModuleContainer.Instance = new ModuleContainer();
@@ -254,7 +254,7 @@ namespace VoidCrew.Level.Data.Entities
                 var socket = new ShipSocketEntry { SocketId = fit.Socket, BuildBox = new CarryableRef(), Upgrades = fit.Contents.Select(ItemRef).ToArray() };
                 if (!string.IsNullOrEmpty(fit.Weapon))
                 {
-                    var weapon = file(fit.Weapon);
+                    var weapon = FindWeapon(fit.Weapon);
                     socket.Module = new GameObjectRef(new ResourceAssetRef(Guid(weapon.Core)));
                     socket.ExtraData = WeaponData(Guid(fit.Weapon));
                 }
@@ -283,7 +283,7 @@ namespace VoidCrew.Level.Data.Entities
             if (entity.Listed) ShipLoadoutDataContainer.Instance.Listed.Add(guid);
             UnlockContainer.Instance.AssetDescriptions.Add(new UnlockDef(guid, new UnlockOptions { RankRequirement = entity.Rank }, RarityType.NONE));
 
-            WeaponEntity file(string weaponGuid) => File.Weapons.First(w => Guid(w.Guid) == Guid(weaponGuid));
+            WeaponEntity FindWeapon(string weaponGuid) => File.Weapons.First(w => Guid(w.Guid) == Guid(weaponGuid));
         }
 
         private static JObject WeaponData(GUIDUnion weapon) => JObject.FromObject(new CompositeWeaponDataRef(new ResourceAssetRef(weapon)));

@@ -321,7 +321,7 @@ namespace Scene
             GameSessionManager.ActiveSession = null;
             GameSessionManager.InHub = true;
             if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
-                PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable { { GameSessionManager.MissionKey, null } });
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable { { GameSessionManager.MissionKey, null } });
             _hub = new GameObject("Hub");
             _hub.AddComponent<HubShipManager>();
             _hub.AddComponent<HubQuestManager>();
@@ -345,7 +345,7 @@ namespace Scene
             if (PhotonNetwork.InRoom && PhotonNetwork.IsMasterClient)
             {
                 var mission = new JObject { ["Id"] = session.GameSessionID, ["Ship"] = session.ToLoadShipData.AsJObject(), ["Alloys"] = session.InitialAlloys };
-                PhotonNetwork.CurrentRoom.SetCustomProperties(new ExitGames.Client.Photon.Hashtable
+                PhotonNetwork.CurrentRoom.SetCustomProperties(new Hashtable
                     { { GameSessionManager.MissionKey, mission.ToString(Formatting.None) } });
             }
         }
@@ -422,9 +422,9 @@ namespace CG.Cloud
     public sealed class CloudRewardsProfileSync
     {
         public static CloudRewardsProfileSync Instance { get; } = new CloudRewardsProfileSync();
-        public readonly List<CG.Profile.RewardItem> Items = new List<CG.Profile.RewardItem>();
+        public readonly List<RewardItem> Items = new List<RewardItem>();
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void AddItem(CG.Profile.RewardItem item) => Items.Add(item);
+        public void AddItem(RewardItem item) => Items.Add(item);
     }
 
     public sealed class CloudPlayerAchievementsSync
